@@ -42,16 +42,16 @@ namespace ZendaTix.InstallerData {
             TSEPPath = new FileInfo(pathOnDrive);
             var nameWithOutExtension = Path.GetFileNameWithoutExtension(TSEPPath.FullName);
             // The text after the last underscore is the version. With "Tool_Name_1-2-3", the
-            // dashes are removed, giving Version "123" and Name "Tool Name".
+            // dashes stand for the version's dots, giving Version 1.2.3 and Name "Tool Name".
             var version = nameWithOutExtension.Split('_').Last();
             Name = Regex.Replace(nameWithOutExtension.Replace("_"+version, string.Empty)
                 .Replace("_", " ")
                 .Replace("(", string.Empty).
                 Replace(")", string.Empty),
                 " net ", " ",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            // The Version constructor throws when the suffix, without its dashes, is not a valid
-            // version string.
-            Version = new Version(version.Replace("-", string.Empty));
+            // The Version constructor throws when the suffix, with its dashes read as dots, is not
+            // a valid version string.
+            Version = new Version(version.Replace("-", "."));
             var tempName = Name.Split(' ').Last();
             if (tempName.Any(char.IsDigit))
                 Name = Name.Replace(tempName, string.Format("({0})", tempName));
