@@ -203,19 +203,21 @@ namespace ZendaTix.InstallerData
         }
 
         /// <summary>
-        /// Any exception gives an empty list, so callers cannot tell a failure from a server with
-        /// no tools.
+        /// A failure gives an empty list and marks the run with the online error code.
         /// </summary>
         public List<ToolData> GetOnlineToolsData()
         {
             try
             {
                 IOnlineClient onlineClient = new FtpClient(parent);
-                return onlineClient.GetToolsData();
+                var tools = onlineClient.GetToolsData();
+                if (onlineClient.ErrorCode != null) ErrorCode = onlineClient.ErrorCode;
+                return tools;
             }
             catch (Exception e)
             {
-                e.ToString();
+                logWriter.WriteLineLog(e.ToString());
+                ErrorCode = ErrorCode.Online;
                 return new List<ToolData>();
             }
         }

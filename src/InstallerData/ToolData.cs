@@ -18,11 +18,10 @@ namespace ZendaTix.InstallerData {
                 " net ", " ",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             Version = tool.ProductVersion;
             UinstallRecord = tool;
-            // A last word that contains a digit is put in brackets. Replace changes every
-            // occurrence of that text in the name, not only the last.
+            // A last word that contains a digit is put in brackets.
             var tempName = Name.Split(' ').Last();
             if (tempName.Any(char.IsDigit))
-                Name = Name.Replace(tempName, string.Format("({0})", tempName));
+                Name = Name.Substring(0, Name.Length - tempName.Length) + string.Format("({0})", tempName);
 
         }
         public ToolData(){}
@@ -54,7 +53,7 @@ namespace ZendaTix.InstallerData {
             Version = new Version(version.Replace("-", "."));
             var tempName = Name.Split(' ').Last();
             if (tempName.Any(char.IsDigit))
-                Name = Name.Replace(tempName, string.Format("({0})", tempName));
+                Name = Name.Substring(0, Name.Length - tempName.Length) + string.Format("({0})", tempName);
             
             UinstallRecord = null;
         }
@@ -87,14 +86,14 @@ namespace ZendaTix.InstallerData {
 
         /// <summary>
         /// Equal names sort newest version first; for different names environments sort ahead of
-        /// everything else, otherwise names sort in order.
+        /// everything else, otherwise (two environments, or two other tools) names sort in order.
         /// </summary>
         public int CompareTo(ToolData other) {
             var result = Name.CompareTo(other.Name);
             if (result == 0) result = other.Version.CompareTo(Version);
             else{
-                if (IsEnvironment) return -1;
-                if (other.IsEnvironment) return 1;
+                if (IsEnvironment && !other.IsEnvironment) return -1;
+                if (other.IsEnvironment && !IsEnvironment) return 1;
             }
             return result;
         }

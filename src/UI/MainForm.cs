@@ -79,6 +79,7 @@ namespace ZendaTix.UI
                     return;
                 }
                 progressBar.Value = 0;
+                Installer.ErrorCode = null;
                 progressBar.Maximum = Math.Max(1, Installer.InstalledTools.Count + Installer.ToolsToInstall.Count);
                 job();
                 if (Installer.ErrorCode != null)
