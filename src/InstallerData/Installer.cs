@@ -98,9 +98,9 @@ namespace ZendaTix.InstallerData
             {
                 // Only the "ZendaTix.Tools." prefix is stripped; the rest of the resource name,
                 // extension included, becomes the file name.
-                var fullNameWithoutExtension = Path.Combine(Constants.InstallerFolder,
+                var pathOnDrive = Path.Combine(Constants.InstallerFolder,
                     resource.Replace("ZendaTix.Tools.", string.Empty));
-                ToolsToInstall.Add(new ToolData(resource, fullNameWithoutExtension));
+                ToolsToInstall.Add(new ToolData(resource, pathOnDrive));
             }
 
             InstalledTools.Sort();
@@ -260,8 +260,8 @@ namespace ZendaTix.InstallerData
             if (unInstall != null && unInstall.UinstallRecord != null)
             {
                 tepUninstaller.UninstallProduct(unInstall.UinstallRecord);
-                var test = ToolsToUnInstall.Find(x => x.Name == unInstall.Name);
-                if (test != null)  ToolsToUnInstall.Remove(test);
+                var trackedTool = ToolsToUnInstall.Find(x => x.Name == unInstall.Name);
+                if (trackedTool != null)  ToolsToUnInstall.Remove(trackedTool);
             }
 
 
