@@ -15,13 +15,13 @@ namespace ZendaTix.InstallerData {
     {
         public ToolData(TepInstalledPackageRecord tool) {
             Name = Regex.Replace(tool.ProductName.Replace("_", " ").Replace("(", string.Empty).Replace(")", string.Empty),
-                " net ", " ",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                " net ", " ",RegexOptions.IgnoreCase);
             Version = tool.ProductVersion;
             UinstallRecord = tool;
             // A last word that contains a digit is put in brackets.
-            var tempName = Name.Split(' ').Last();
-            if (tempName.Any(char.IsDigit))
-                Name = Name.Substring(0, Name.Length - tempName.Length) + string.Format("({0})", tempName);
+            var lastWord = Name.Split(' ').Last();
+            if (lastWord.Any(char.IsDigit))
+                Name = Name.Substring(0, Name.Length - lastWord.Length) + string.Format("({0})", lastWord);
 
         }
         public ToolData(){}
@@ -30,8 +30,8 @@ namespace ZendaTix.InstallerData {
         /// Writes the embedded resource to disk first, then refreshes the FileInfo so Exists
         /// reflects the new file.
         /// </summary>
-        public ToolData(string tool, string pathOnDrive) : this(pathOnDrive) {
-            Extensions.SaveResourceToDisk(tool,pathOnDrive);
+        public ToolData(string resource, string pathOnDrive) : this(pathOnDrive) {
+            Extensions.SaveResourceToDisk(resource,pathOnDrive);
             TSEPPath.Refresh();
            
 
@@ -47,13 +47,13 @@ namespace ZendaTix.InstallerData {
                 .Replace("_", " ")
                 .Replace("(", string.Empty).
                 Replace(")", string.Empty),
-                " net ", " ",System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                " net ", " ",RegexOptions.IgnoreCase);
             // The Version constructor throws when the suffix, with its dashes read as dots, is not
             // a valid version string.
             Version = new Version(version.Replace("-", "."));
-            var tempName = Name.Split(' ').Last();
-            if (tempName.Any(char.IsDigit))
-                Name = Name.Substring(0, Name.Length - tempName.Length) + string.Format("({0})", tempName);
+            var lastWord = Name.Split(' ').Last();
+            if (lastWord.Any(char.IsDigit))
+                Name = Name.Substring(0, Name.Length - lastWord.Length) + string.Format("({0})", lastWord);
             
             UinstallRecord = null;
         }
